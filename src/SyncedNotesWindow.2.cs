@@ -237,7 +237,7 @@ sealed partial class SyncedNotesWindow : Window
         // The line shows as active only when an account is configured and the last sync was
         // healthy; otherwise it shows the local state.
         liveLabel.Text = NotesAccountSync.Configured && healthy ? "Synchronisatie actief" : "Lokaal";
-        liveDot.SetResourceReference(Shape.FillProperty, MutedKey);
+        liveDot.SetResourceReference(Shape.FillProperty, liveLabel.Text == "Synchronisatie actief" ? ActiveKey : MutedKey);
     }
 
     Border AndroidComposer()

@@ -68,14 +68,9 @@ internal sealed partial class SyncedNotesWindow : Window
         StyleNotesDrawer(dialog, title, null);
         void render()
         {
-            content.Children.Clear();
-            var list = new StackPanel();
-            var items = IndexNotesSync.ReadTrash();
             // Trash and recurring notes come from the same store. The scheduled flag decides which
             // of the two sets is shown.
-            foreach (var item in items)
-                if (scheduled == (item.Reason == IndexNotesSync.ArchiveReason.Scheduled)) list.Children.Add(TrashCard(item));
-            content.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 430, Content = list });
+            RenderRemindersAndTrash(content, scheduled, dialog);
         }
         // The view is refreshed after the dialog closes, even if building or showing it failed,
         // because actions inside it may have changed notes.

@@ -312,7 +312,7 @@ internal sealed partial class SyncedNotesWindow : Window
         StackPanel body = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left };
         DockPanel root = new DockPanel();
         AddAndroidRemove(root, note);
-        AddTodoPin(root, note);
+        AddTodoPin(root, note, isPinned);
         root.Children.Add(body);
         card.Child = root;
         card.CornerRadius = new CornerRadius(18);
