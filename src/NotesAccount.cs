@@ -322,8 +322,10 @@ internal static class NotesAccount
     // is the only session credential.
     HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false ,
       UseCookies = false };
+    // NOTESINBOX_ACCOUNTS_URL, when set, points the client at another account service, such as
+    // the stand-in in stubs/AccountServer.
     Client = new HttpClient(handler) {
-      BaseAddress = new Uri("https://sync.example/accounts/api/native/"),
+      BaseAddress = new Uri(Environment.GetEnvironmentVariable("NOTESINBOX_ACCOUNTS_URL") ?? "https://sync.example/accounts/api/native/"),
       Timeout = TimeSpan.FromSeconds(40),
       MaxResponseContentBufferSize = 24 * 1024 * 1024 };
   }
