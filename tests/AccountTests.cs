@@ -53,6 +53,20 @@ public class AccountTests
 
     public static string NewEmail() { return "lid-" + Guid.NewGuid().ToString("N").Substring(0, 12) + "@voorbeeld.nl"; }
 
+    /// <summary>
+    /// Two devices signed in to one new account: the first registered it, the second signed in.
+    /// </summary>
+    public static (T, T) TwoDevices<T>(string name, string password) where T : AccountDevice
+    {
+        var tag = Guid.NewGuid().ToString("N");
+        var first = DataFolder.OtherDevice<T>(name + "-first-" + tag);
+        var second = DataFolder.OtherDevice<T>(name + "-second-" + tag);
+        var email = NewEmail();
+        Assert.Equal("ok", SignUp(first, email, password));
+        Assert.Equal("ok", second.Login(email, password));
+        return (first, second);
+    }
+
     [Fact]
     public void RegisterVerifyAndSignIn()
     {
@@ -89,13 +103,7 @@ public class AccountTests
     [Fact]
     public void DevicesListRevokeAndLogout()
     {
-        var tag = Guid.NewGuid().ToString("N");
-        var laptop = DataFolder.OtherDevice<AccountDevice>("laptop-" + tag);
-        var desktop = DataFolder.OtherDevice<AccountDevice>("desktop-" + tag);
-        var email = NewEmail();
-        Assert.Equal("ok", SignUp(laptop, email, "Apparaat1234"));
-        Assert.Equal("ok", desktop.Login(email, "Apparaat1234"));
-
+        var (laptop, desktop) = TwoDevices<AccountDevice>("devices", "Apparaat1234");
         var devices = laptop.Devices();
         Assert.Equal(2, devices.Length);
         Assert.Single(devices, device => device.StartsWith("Windows True "));
@@ -113,12 +121,8 @@ public class AccountTests
     public void EncryptedCopyMovesNotesToAnotherDevice()
     {
         var tag = Guid.NewGuid().ToString("N");
-        var home = DataFolder.OtherDevice<AccountDevice>("copy-home-" + tag);
-        var away = DataFolder.OtherDevice<AccountDevice>("copy-away-" + tag);
-        var email = NewEmail();
+        var (home, away) = TwoDevices<AccountDevice>("copy", "Kopie12345");
         home.Write("Kopie van thuis " + tag);
-        Assert.Equal("ok", SignUp(home, email, "Kopie12345"));
-        Assert.Equal("ok", away.Login(email, "Kopie12345"));
         Assert.Equal("archive_missing", away.Download(NotesAccount.GenerateTransferKey()));
 
         var code = NotesAccount.GenerateTransferKey();

@@ -32,12 +32,7 @@ public class SyncTests
     [Fact]
     public void TheCodeIsSetOnceAndOtherDevicesNeedTheSameOne()
     {
-        var tag = Guid.NewGuid().ToString("N");
-        var first = DataFolder.OtherDevice<SyncDevice>("key-first-" + tag);
-        var second = DataFolder.OtherDevice<SyncDevice>("key-second-" + tag);
-        var email = AccountTests.NewEmail();
-        Assert.Equal("ok", AccountTests.SignUp(first, email, "Sleutel1234"));
-        Assert.Equal("ok", second.Login(email, "Sleutel1234"));
+        var (first, second) = AccountTests.TwoDevices<SyncDevice>("key", "Sleutel1234");
         Assert.False(first.HasRemoteKey());
 
         var code = NotesAccountSync.NewCode();
@@ -59,11 +54,7 @@ public class SyncTests
     public void NotesEditsTrashAndPinsTravelEncrypted()
     {
         var tag = Guid.NewGuid().ToString("N");
-        var laptop = DataFolder.OtherDevice<SyncDevice>("sync-laptop-" + tag);
-        var desktop = DataFolder.OtherDevice<SyncDevice>("sync-desktop-" + tag);
-        var email = AccountTests.NewEmail();
-        Assert.Equal("ok", AccountTests.SignUp(laptop, email, "Samen12345"));
-        Assert.Equal("ok", desktop.Login(email, "Samen12345"));
+        var (laptop, desktop) = AccountTests.TwoDevices<SyncDevice>("sync", "Samen12345");
         Assert.Equal("invalid_sync_key", laptop.Exchange());
         var code = NotesAccountSync.NewCode();
         Assert.Equal("ok", laptop.Configure(code));
