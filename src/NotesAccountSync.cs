@@ -129,21 +129,22 @@ internal static class NotesAccountSync
         local.TryGetValue(there.id, out here);
         string previous;
         known.TryGetValue(there.id, out previous);
+        string theirs = Hash(there), mine = here == null ? null : Hash(here);
         if (there.deleted) {
           // Deleted there: trashed here, or only marked when it is not here.
           if (here != null || !IndexNotesSync.HasSyncDeletion(there.id)) IndexNotesSync.ApplyAccountNote(there);
-          agreed[there.id] = Hash(there);
+          agreed[there.id] = theirs;
         } else if (here == null && IndexNotesSync.HasSyncDeletion(there.id)) {
           // Deleted here and not yet there.
           there.deleted = true;
           there.photo = null;
           uploads.Add(there);
-        } else if (here == null || (Hash(here) != Hash(there) && previous == Hash(here))) {
+        } else if (here == null || (mine != theirs && previous == mine)) {
           // Only there, or changed there while this side kept the base.
           IndexNotesSync.ApplyAccountNote(there);
-          agreed[there.id] = Hash(there);
-        } else if (Hash(here) != Hash(there)) uploads.Add(here);
-        else agreed[there.id] = Hash(here);
+          agreed[there.id] = theirs;
+        } else if (mine != theirs) uploads.Add(here);
+        else agreed[there.id] = mine;
       }
       uploads.AddRange(local.Values.Where(note => !remote.ContainsKey(note.id)));
       foreach (Note note in uploads) {
