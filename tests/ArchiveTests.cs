@@ -34,12 +34,6 @@ public class ArchiveTests
         public string[] Trash() { return IndexNotesSync.ReadTrash().Select(entry => entry.Note.Text + (entry.Due > 0 ? "+" : "")).ToArray(); }
     }
 
-    static IndexNotesSync.Record Write(string text)
-    {
-        IndexNotesSync.NewText(text);
-        return IndexNotesSync.ReadRecords().Single(note => note.Text == text);
-    }
-
     static string Export(string password)
     {
         var path = Path.Combine(DataFolder.Root, "backup-" + Guid.NewGuid().ToString("N") + ".notesbackup");
@@ -51,11 +45,11 @@ public class ArchiveTests
     public void BackupBringsNotesPinsProjectsSettingsAndTrashToAnotherDevice()
     {
         var tag = Guid.NewGuid().ToString("N");
-        var plain = Write("Gewone notitie " + tag);
-        var pinned = Write("Vastgezette notitie " + tag);
-        var member = Write("Projectnotitie " + tag);
-        var gone = Write("Weggegooid " + tag);
-        var back = Write("Komt terug " + tag);
+        var plain = StoreTests.Write("Gewone notitie " + tag);
+        var pinned = StoreTests.Write("Vastgezette notitie " + tag);
+        var member = StoreTests.Write("Projectnotitie " + tag);
+        var gone = StoreTests.Write("Weggegooid " + tag);
+        var back = StoreTests.Write("Komt terug " + tag);
         var pins = IndexNotesSync.ReadPins(); pins.Add(pinned.Note); IndexNotesSync.SavePins(pins);
         IndexNotesSync.QueueProject("Verbouwing " + tag);
         var project = IndexNotesSync.ReadProjects().Projects.Single(item => item.Value == "Verbouwing " + tag);
@@ -85,7 +79,7 @@ public class ArchiveTests
     public void WrongPasswordChangedByteOrCutFileImportNothing()
     {
         var tag = Guid.NewGuid().ToString("N");
-        Write("Geheim " + tag);
+        StoreTests.Write("Geheim " + tag);
         var path = Export("het goede wachtwoord");
         var bytes = File.ReadAllBytes(path);
         var changed = (byte[])bytes.Clone(); changed[bytes.Length / 2] ^= 1;

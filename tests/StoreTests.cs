@@ -14,7 +14,7 @@ using Xunit;
 [Collection("store")]
 public class StoreTests
 {
-    static IndexNotesSync.Record Write(string text)
+    internal static IndexNotesSync.Record Write(string text)
     {
         IndexNotesSync.NewText(text);
         return IndexNotesSync.ReadRecords().Single(note => note.Text == text);
