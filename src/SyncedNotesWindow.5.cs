@@ -104,7 +104,10 @@ headerVeil.Margin=new(0,0,0,Math.Max(0,writingArea.ActualHeight-(top+headerVeil.
 };
 writingArea.Loaded+=(_,_)=>headerVeil.Height=writingArea.ActualHeight*(AndroidMaterial.Spacing.SearchBottom*2+AndroidMaterial.Spacing.Control+AndroidMaterial.Metric.TopBar)/
 Math.Max(1,searchRule.TranslatePoint(new(0,0),writingArea).Y+searchRule.ActualHeight);
-overlay.Children.Add(headerVeil);overlay.Children.Add(writingArea);overlay.Children.Add(screen);Content=overlay;
+// HeaderOverlayLayout is hooked after the handlers above, so its values are the ones that stand.
+var layout=new HeaderOverlayLayout {searchRule=searchRule,writingArea=writingArea,screen=screen,headerVeil=headerVeil,input=input,scroll=scroll,board=board};
+foreach(var part in new FrameworkElement[] {writingArea,screen,input}) {part.Loaded+=layout.OnLoaded;part.SizeChanged+=layout.OnSizeChanged;}
+overlay.Children.Add(writingArea);overlay.Children.Add(headerVeil);overlay.Children.Add(screen);Content=overlay;
 search.TextChanged+=(_,_)=>Render();timer.Tick+=async(_,_)=>await Refresh();
 Loaded+=async(_,_)=> {ApplyViewSettings();timer.Start();await Refresh();};Activated+=CheckAccountWelcome;
 deferredRender.Tick+=(_,_)=>RenderWhenSettled();
