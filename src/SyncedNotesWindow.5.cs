@@ -180,8 +180,9 @@ return(next,item.Value,Date:NextAgendaDate(item.Key,item.Value));
 }).Where(item=>item.Date<=horizon&&item.next.Text.IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0)
 .OrderBy(item=>item.Date).ToArray();
 // The signature covers everything that changes the board: each note's change stamp, pin state and
-// project, each agenda entry's date, interval and text, and each project's name.
-var signature=ordered.Select(note=>note.Note+":"+note.Change+":"+pinned.Contains(note.Note)+":"+
+// project and completion, each agenda entry's date, interval and text, and each project's name.
+if(completedTasks==null)completedTasks=IndexNotesSync.ReadCompletedTasks();
+var signature=ordered.Select(note=>note.Note+":"+note.Change+":"+pinned.Contains(note.Note)+":"+completedTasks.ContainsKey(note.Note)+":"+
 (membership.TryGetValue(note.Note,out var projectId)?projectId:""))
 .Concat(entries.Select(item=>item.next.Note+":"+item.Date.ToString("yyyy-MM-dd")+":"+item.Item2.Interval+":"+item.next.Text))
 .Concat(active.Values.Select(project=>project.Id+":"+project.Value)).ToArray();

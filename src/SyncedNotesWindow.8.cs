@@ -65,15 +65,15 @@ sealed partial class SyncedNotesWindow : Window
     }
 
     /// <summary>
-    /// Dims the completed row briefly and brings it back before done re-renders the list; without
-    /// client-area animation done runs at once. The row takes no clicks while it fades.
+    /// Fades the completed row out briefly before done re-renders the list; without client-area
+    /// animation done runs at once. The row takes no clicks while it fades.
     /// </summary>
     void TaskCompleted(DockPanel row, DockPanel labelsLine, Action done)
     {
         if (!SystemParameters.ClientAreaAnimation) { done(); return; }
         row.IsHitTestVisible = false;
-        var fade = new DoubleAnimation(1, 0.3, TimeSpan.FromMilliseconds(140)) { AutoReverse = true, FillBehavior = FillBehavior.Stop, EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-        fade.Completed += delegate { row.IsHitTestVisible = true; done(); };
+        var fade = new DoubleAnimation(1, 0.3, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+        fade.Completed += delegate { done(); };
         row.BeginAnimation(UIElement.OpacityProperty, fade);
     }
 }
