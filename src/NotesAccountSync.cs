@@ -113,9 +113,10 @@ internal static class NotesAccountSync
     NotesAccount.AccountProfile profile = Profile();
     string code = ReadCode();
     if (code.Length == 0) throw new NotesAccount.AccountFailure("invalid_sync_key");
+    SyncFeed feed = await Feed(profile).ConfigureAwait(false);
+    // The key is derived after the feed's await, so the work runs off the window's thread.
     byte[] key = Key(code, profile.id);
     try {
-      SyncFeed feed = await Feed(profile).ConfigureAwait(false);
       if (feed.check != Check(key)) throw new NotesAccount.AccountFailure("sync_key_mismatch");
       Dictionary<string, Note> remote = (feed.notes ?? new SyncCipher[0]).Select(item =>
         NotesAccount.Serializer().Deserialize<Note>(Encoding.UTF8.GetString(IndexNotesSync.OpenFernet(key,
@@ -137,10 +138,14 @@ internal static class NotesAccountSync
         } else if (here == null && IndexNotesSync.HasSyncDeletion(there.id)) {
           // Deleted here and not yet there.
           there.deleted = true;
-          there.photo = null;
           uploads.Add(there);
         } else if (here == null || (mine != theirs && previous == mine)) {
-          // Only there, or changed there while this side kept the base.
+          // Only there, or changed there while this side kept the base. A new image note brings
+          // its photo apart from the note.
+          if (here == null && there.image)
+            there.photo = Convert.ToBase64String(IndexNotesSync.OpenFernet(key, Encoding.ASCII.GetBytes(
+              NotesAccount.Serializer().Deserialize<SyncCipher>(await NotesAccount.Request("sync/" + there.id
+              + "/photo", null, profile.token, HttpMethod.Get).ConfigureAwait(false)).cipher)));
           IndexNotesSync.ApplyAccountNote(there);
           agreed[there.id] = theirs;
         } else if (mine != theirs) uploads.Add(here);
@@ -148,8 +153,11 @@ internal static class NotesAccountSync
       }
       uploads.AddRange(local.Values.Where(note => !remote.ContainsKey(note.id)));
       foreach (Note note in uploads) {
+        // A photo travels apart from its note, so the feed of notes stays small.
         if (note.image && !note.deleted)
-          note.photo = Convert.ToBase64String(IndexNotesSync.ReadPhoto(note.id, false));
+          await NotesAccount.Request("sync/" + note.id + "/photo", new {
+            cipher = Encoding.ASCII.GetString(IndexNotesSync.SealFernet(key, IndexNotesSync.ReadPhoto(note.id, false))) },
+            profile.token, HttpMethod.Put).ConfigureAwait(false);
         byte[] plain = Encoding.UTF8.GetBytes(NotesAccount.Serializer().Serialize(note));
         try {
           await NotesAccount.Request("sync/" + note.id, new {
@@ -195,18 +203,11 @@ internal static class NotesAccountSync
       return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(CheckLabel)));
   }
 
-  /// <summary>
-  /// The photo is left out, so a note compares by its text and settings only.
-  /// </summary>
   private static string Hash(Note note)
   {
-    string photo = note.photo;
-    note.photo = null;
-    try {
-      using (SHA256 sha = SHA256.Create())
-        return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(
-          NotesAccount.Serializer().Serialize(note))));
-    } finally { note.photo = photo; }
+    using (SHA256 sha = SHA256.Create())
+      return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(
+        NotesAccount.Serializer().Serialize(note))));
   }
 
   private static Dictionary<string, string> ReadBase()

@@ -33,6 +33,7 @@ public sealed class AccountServer : IDisposable
     internal bool Verified;
     internal readonly List<Archive> Archives = new List<Archive>();
     internal readonly Dictionary<string, string> Notes = new Dictionary<string, string>(StringComparer.Ordinal);
+    internal readonly Dictionary<string, string> Photos = new Dictionary<string, string>(StringComparer.Ordinal);
   }
   private sealed class Session { internal string Id, Label; internal Account Owner; }
   private sealed class Archive
@@ -245,6 +246,14 @@ public sealed class AccountServer : IDisposable
       account.Notes[route[1]] = Text(input, "cipher");
       return new { };
     }
+    // An image note's photo is kept apart from the note ciphers that GET sync lists.
+    string photo;
+    if (method == "PUT" && route.Length == 3 && route[2] == "photo" && Guid.TryParseExact(route[1], "D", out ignored)) {
+      account.Photos[route[1]] = Text(input, "cipher");
+      return new { };
+    }
+    if (method == "GET" && route.Length == 3 && route[2] == "photo" && account.Photos.TryGetValue(route[1], out photo))
+      return new { cipher = photo };
     throw new Failure(404, "not_found");
   }
 
