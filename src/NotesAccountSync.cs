@@ -42,12 +42,7 @@ internal static class NotesAccountSync
 
   internal static bool Configured { get { return File.Exists(CodeFile); } }
 
-  internal static string ReadCode()
-  {
-    if (!File.Exists(CodeFile)) return "";
-    return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(CodeFile), null,
-      DataProtectionScope.CurrentUser));
-  }
+  internal static string ReadCode() { return ReadKept(CodeFile) ?? ""; }
 
   internal static string NewCode()
   {
@@ -98,9 +93,7 @@ internal static class NotesAccountSync
         await NotesAccount.Request("sync/key", new { check }, profile.token, HttpMethod.Put)
           .ConfigureAwait(false);
     } finally { Array.Clear(key, 0, key.Length); }
-    Directory.CreateDirectory(NotesAccount.Home);
-    File.WriteAllBytes(CodeFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null,
-      DataProtectionScope.CurrentUser));
+    Keep(CodeFile, value);
   }
 
   /// <summary>
@@ -119,8 +112,8 @@ internal static class NotesAccountSync
     try {
       if (feed.check != Check(key)) throw new NotesAccount.AccountFailure("sync_key_mismatch");
       Dictionary<string, Note> remote = (feed.notes ?? new SyncCipher[0]).Select(item =>
-        NotesAccount.Serializer().Deserialize<Note>(Encoding.UTF8.GetString(IndexNotesSync.OpenFernet(key,
-          Encoding.ASCII.GetBytes(item.cipher))))).ToDictionary(note => note.id);
+        NotesAccount.Serializer().Deserialize<Note>(Encoding.UTF8.GetString(Open(key, item.cipher))))
+        .ToDictionary(note => note.id);
       Dictionary<string, Note> local = IndexNotesSync.SyncNotes();
       Dictionary<string, string> known = ReadBase();
       Dictionary<string, string> agreed = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -143,9 +136,9 @@ internal static class NotesAccountSync
           // Only there, or changed there while this side kept the base. A new image note brings
           // its photo apart from the note.
           if (here == null && there.image)
-            there.photo = Convert.ToBase64String(IndexNotesSync.OpenFernet(key, Encoding.ASCII.GetBytes(
-              NotesAccount.Serializer().Deserialize<SyncCipher>(await NotesAccount.Request("sync/" + there.id
-              + "/photo", null, profile.token, HttpMethod.Get).ConfigureAwait(false)).cipher)));
+            there.photo = Convert.ToBase64String(Open(key, NotesAccount.Serializer().Deserialize<SyncCipher>(
+              await NotesAccount.Request("sync/" + there.id + "/photo", null, profile.token, HttpMethod.Get)
+              .ConfigureAwait(false)).cipher));
           IndexNotesSync.ApplyAccountNote(there);
           agreed[there.id] = theirs;
         } else if (mine != theirs) uploads.Add(here);
@@ -156,20 +149,18 @@ internal static class NotesAccountSync
         // A photo travels apart from its note, so the feed of notes stays small.
         if (note.image && !note.deleted)
           await NotesAccount.Request("sync/" + note.id + "/photo", new {
-            cipher = Encoding.ASCII.GetString(IndexNotesSync.SealFernet(key, IndexNotesSync.ReadPhoto(note.id, false))) },
-            profile.token, HttpMethod.Put).ConfigureAwait(false);
+            cipher = Seal(key, IndexNotesSync.ReadPhoto(note.id, false)) }, profile.token, HttpMethod.Put)
+            .ConfigureAwait(false);
         byte[] plain = Encoding.UTF8.GetBytes(NotesAccount.Serializer().Serialize(note));
         try {
-          await NotesAccount.Request("sync/" + note.id, new {
-            cipher = Encoding.ASCII.GetString(IndexNotesSync.SealFernet(key, plain)) },
+          await NotesAccount.Request("sync/" + note.id, new { cipher = Seal(key, plain) },
             profile.token, HttpMethod.Put).ConfigureAwait(false);
         } finally { Array.Clear(plain, 0, plain.Length); }
         agreed[note.id] = Hash(note);
       }
       // The base is saved only after every upload went through, so a failed round is merged
       // again from the old base.
-      byte[] saved = Encoding.UTF8.GetBytes(NotesAccount.Serializer().Serialize(agreed));
-      File.WriteAllBytes(BaseFile, ProtectedData.Protect(saved, null, DataProtectionScope.CurrentUser));
+      Keep(BaseFile, NotesAccount.Serializer().Serialize(agreed));
     } finally { Array.Clear(key, 0, key.Length); }
   }
 
@@ -212,8 +203,39 @@ internal static class NotesAccountSync
 
   private static Dictionary<string, string> ReadBase()
   {
-    if (!File.Exists(BaseFile)) return new Dictionary<string, string>(StringComparer.Ordinal);
-    byte[] json = ProtectedData.Unprotect(File.ReadAllBytes(BaseFile), null, DataProtectionScope.CurrentUser);
-    return NotesAccount.Serializer().Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(json));
+    string json = ReadKept(BaseFile);
+    return json == null ? new Dictionary<string, string>(StringComparer.Ordinal)
+      : NotesAccount.Serializer().Deserialize<Dictionary<string, string>>(json);
+  }
+
+  /// <summary>
+  /// The code and the base are kept DPAPI-protected in NotesAccount.Home; a missing file reads as
+  /// null.
+  /// </summary>
+  private static string ReadKept(string path)
+  {
+    if (!File.Exists(path)) return null;
+    return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null,
+      DataProtectionScope.CurrentUser));
+  }
+
+  private static void Keep(string path, string text)
+  {
+    Directory.CreateDirectory(NotesAccount.Home);
+    File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null,
+      DataProtectionScope.CurrentUser));
+  }
+
+  /// <summary>
+  /// A Fernet token under the sync key, as the text the account service keeps.
+  /// </summary>
+  private static string Seal(byte[] key, byte[] plain)
+  {
+    return Encoding.ASCII.GetString(IndexNotesSync.SealFernet(key, plain));
+  }
+
+  private static byte[] Open(byte[] key, string cipher)
+  {
+    return IndexNotesSync.OpenFernet(key, Encoding.ASCII.GetBytes(cipher));
   }
 }
