@@ -60,14 +60,11 @@ internal sealed class NotesArchiveCipher : IDisposable
             using (var encryptor = aes.CreateEncryptor()) cipher = encryptor.TransformFinalBlock(data, 0, data.Length);
         }
         var nameBytes = Encoding.ASCII.GetBytes(name);
-        var record = Join(new[] { EntryRecord, (byte)nameBytes.Length }, nameBytes, iv, Number(cipher.Length), cipher);
-        stream.Write(record, 0, record.Length);
-        var mac = Sign(record);
-        stream.Write(mac, 0, mac.Length);
+        WriteSigned(stream, Join(new[] { EntryRecord, (byte)nameBytes.Length }, nameBytes, iv, Number(cipher.Length), cipher));
     }
-    internal void Finish(Stream stream)
+    internal void Finish(Stream stream) { WriteSigned(stream, Join(new[] { ClosingRecord }, Number(position))); }
+    private void WriteSigned(Stream stream, byte[] record)
     {
-        var record = Join(new[] { ClosingRecord }, Number(position));
         stream.Write(record, 0, record.Length);
         var mac = Sign(record);
         stream.Write(mac, 0, mac.Length);
