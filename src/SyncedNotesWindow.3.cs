@@ -211,7 +211,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
                     ((System.Windows.Controls.ListBoxItem)list.Items[index]).Visibility =
                         index == 0 || showAll || WallpaperMenu.Category(index) == category
                         ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                    if (index == 0 || pictures[index] != null && index > 50)
+                    if (index == list.SelectedIndex)
                     {
                         var entry = list.Items[index];
                         System.Windows.RoutedEventHandler loaded = null;
@@ -302,6 +302,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
         }
         private void ApplyViewSettings()
         {
+            appliedSettings = IndexNotesSync.LiveValue("settings");
             viewSettings = IndexNotesSync.ReadViewSettings();
             // An unknown skin name gives IndexOf −1, which is clamped to the first skin.
             var index = System.Math.Max(0, System.Array.IndexOf(skinNames, viewSettings.Skin));

@@ -48,6 +48,8 @@ VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new(8,5,8,5)};
 readonly TextBlock liveLabel=new();
 readonly Ellipse liveDot=new() {Width=7,Height=7,Margin=new(0,0,6,0)};
 IndexNotesSync.ViewSettings viewSettings=new();
+// The live settings value that ApplyViewSettings last read, so Refresh can see a change made elsewhere.
+string appliedSettings;
 readonly Image wallpaperLayer=new(){Stretch=Stretch.UniformToFill,ClipToBounds=true,IsHitTestVisible=false};
 readonly StackPanel notes=new(),fixedCards=new();
 readonly TextBlock status=new() {Margin=new(0,6,0,10),TextWrapping=TextWrapping.Wrap};
@@ -133,7 +135,7 @@ nextAccountSync=DateTime.UtcNow.AddSeconds(10);
 try{await NotesAccountSync.Exchange();}
 catch(Exception ex){warning=AccountError(ex);}
 }
-if(IndexNotesSync.LiveValue("settings")!=IndexNotesSync.LiveValue("settings"))ApplyViewSettings();
+if(IndexNotesSync.LiveValue("settings")!=appliedSettings)ApplyViewSettings();
 // Trash cleanup is skipped when the account sync already produced a warning, so only one warning
 // is shown.
 if(warning.Length==0)try{await Task.Run(()=>IndexNotesSync.MaintainTrash(viewSettings.Hours));}
