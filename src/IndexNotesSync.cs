@@ -237,7 +237,7 @@ internal static class IndexNotesSync
                 var accountState = new AccountArchiveState();
                 if (includeAccountState)
                 {
-                    accountState.Tasks = ReadCompletedTasks();
+                    accountState.Tasks = ReadCompletedTasks(true);
                     accountState.Agenda = ReadAgenda().ToDictionary(item => item.Key, item => NotesInboxStorage.Codec.Utf8.GetString(NotesInboxStorage.Codec.Encode(item.Value)));
                     // On the processing PC the live-fields file holds a plain list of entries
                     // instead of a LiveDocument, so it is read through ReadProcessorLive, and its
@@ -444,7 +444,7 @@ internal static class IndexNotesSync
             if (accountState != null)
             {
                 // Existing completed tasks win; only keys missing locally are added.
-                var tasks = ReadCompletedTasks();
+                var tasks = ReadCompletedTasks(true);
                 foreach (var task in accountState.Tasks.Where(task => !tasks.ContainsKey(task.Key)))
                     tasks.Add(task.Key, task.Value);
                 SaveCompletedTasks(tasks);
@@ -1357,7 +1357,7 @@ internal static class IndexNotesSync
             throw new IOException("Ongeldige Notes-instellingen.");
     }
     private static string CompletedTasksPath { get { return Path.Combine(Root, "completed-tasks.dpapi"); } }
-    internal static Dictionary<string, long> ReadCompletedTasks()
+    internal static Dictionary<string, long> ReadCompletedTasks(bool strict = false)
     {
         var tasks = new Dictionary<string, long>(StringComparer.Ordinal);
         try
@@ -1372,12 +1372,13 @@ internal static class IndexNotesSync
                     {
                         long completed;
                         // Errors reading the file give an empty or partial list instead of
-                        // failing.
+                        // failing, unless strict: a caller that saves the list back must not
+                        // lose tasks.
                         tasks[parts[0]] = parts.Length == 2 && long.TryParse(parts[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out completed) ? completed : 0;
                     }
                 }
         }
-        catch (Exception error) when (error is IOException || error is SerializationException || error is UnauthorizedAccessException || error is CryptographicException)
+        catch (Exception error) when (!strict && (error is IOException || error is SerializationException || error is UnauthorizedAccessException || error is CryptographicException))
         {
         }
         return tasks;

@@ -71,7 +71,8 @@ internal static class NotesAccount
       StringComparison.Ordinal)) {
       // Logout failures are ignored so the caller always gets the ownership error.
       try { await Request("logout", new { }, profile.token).ConfigureAwait(false); }
-      catch (HttpRequestException) { }
+      catch (Exception error) when (error is HttpRequestException || error is IOException
+        || error is OperationCanceledException) { }
       throw new AccountFailure("collection_owner");
     }
     byte[] plaintext = Encoding.UTF8.GetBytes(json);
@@ -305,12 +306,13 @@ internal static class NotesAccount
         string result = await response.Content.ReadAsStringAsync()
           .ConfigureAwait(false);
         if (response.IsSuccessStatusCode) return result;
-        // Error bodies are expected as a JSON object of strings. Without an "error" key the code
-        // becomes "temporarily_unavailable".
-        Dictionary<string, string> failure = json.Deserialize<
-          Dictionary<string, string>>(result);
+        // Error bodies are expected as a JSON object of strings. An empty or non-JSON body, or one
+        // without an "error" key, gives the code "temporarily_unavailable".
+        Dictionary<string, string> failure;
+        try { failure = json.Deserialize<Dictionary<string, string>>(result); }
+        catch (ArgumentException) { failure = null; }
         string error;
-        throw new AccountFailure(failure.TryGetValue("error", out error)
+        throw new AccountFailure(failure != null && failure.TryGetValue("error", out error)
           ? error : "temporarily_unavailable");
       }
     }

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -39,6 +41,14 @@ public class AccountTests
         }
         public void Write(string text) { IndexNotesSync.NewText(text); }
         public string[] Texts() { return IndexNotesSync.ReadRecords().Select(note => note.Text).ToArray(); }
+        /// <summary>
+        /// The completed-tasks file as it is on disk; setting it writes those bytes as they are.
+        /// </summary>
+        public byte[] CompletedTasksFile
+        {
+            get { return File.ReadAllBytes(Path.Combine(Home, "database", "completed-tasks.dpapi")); }
+            set { File.WriteAllBytes(Path.Combine(Home, "database", "completed-tasks.dpapi"), value); }
+        }
     }
 
     /// <summary>
@@ -84,6 +94,13 @@ public class AccountTests
         Assert.Equal("invalid_email", device.Register("geen-adres", "Tulpen2026!"));
         Assert.Equal("invalid_password", device.Register(NewEmail(), "zonder cijfers"));
         Assert.Equal("invalid_password", device.Register(NewEmail(), "kort1"));
+
+        // A gateway's error page is no JSON: the failure is still an account failure.
+        var service = Environment.GetEnvironmentVariable("NOTESINBOX_ACCOUNTS_URL");
+        Environment.SetEnvironmentVariable("NOTESINBOX_ACCOUNTS_URL", service.Replace("/accounts/", "/gateway/"));
+        try { device = DataFolder.OtherDevice<AccountDevice>("gateway-" + Guid.NewGuid().ToString("N")); }
+        finally { Environment.SetEnvironmentVariable("NOTESINBOX_ACCOUNTS_URL", service); }
+        Assert.Equal("temporarily_unavailable", device.Register(NewEmail(), "Tulpen2026!"));
     }
 
     [Fact]
@@ -131,6 +148,12 @@ public class AccountTests
         Assert.Equal("invalid_archive_code", away.Download("kort"));
         Assert.Equal("ok", away.Download(code));
         Assert.Equal(new[] { "Kopie van thuis " + tag }, away.Texts());
+
+        // A completed-tasks file that cannot be read here is not overwritten by the copy's tasks.
+        var unreadable = new byte[64];
+        away.CompletedTasksFile = unreadable;
+        Assert.ThrowsAny<CryptographicException>(() => away.Download(code));
+        Assert.Equal(unreadable, away.CompletedTasksFile);
     }
 
     [Fact]
