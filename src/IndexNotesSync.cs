@@ -31,14 +31,14 @@ internal static class IndexNotesSync
     private const int ThumbnailLimit = 65536;
     private const int PhotoPacketLimit = 18874368;
     private static int polling;
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class AgendaRule
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="start", IsRequired=true)]
+        [DataMember(Name="start", IsRequired=true)]
         public string Start;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="interval", IsRequired=true)]
+        [DataMember(Name="interval", IsRequired=true)]
         public int Interval;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="text", IsRequired=true)]
+        [DataMember(Name="text", IsRequired=true)]
         public string Text;
         internal DateTime StartDate { get { return DateTime.ParseExact(Start, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); } }
         /// <summary>
@@ -119,7 +119,7 @@ internal static class IndexNotesSync
     /// </summary>
     internal static void SetAgenda(string id, string text, int interval)
     {
-        if (!IsProjectId(id) || interval < 0 || interval >= RepeatLabels.Length)
+        if (!IsCanonicalId(id) || interval < 0 || interval >= RepeatLabels.Length)
             throw new IOException("Ongeldige herhaling.");
         var serialized = "off";
         if (interval > 0)
@@ -153,60 +153,60 @@ internal static class IndexNotesSync
         });
     }
 
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class ArchiveNote
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="id")]
+        [DataMember(Name="id")]
         public string Id;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="body")]
+        [DataMember(Name="body")]
         public string Text;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="created")]
+        [DataMember(Name="created")]
         public long Created;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="revision")]
+        [DataMember(Name="revision")]
         public long Revision;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="change")]
+        [DataMember(Name="change")]
         public string Change;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="image")]
+        [DataMember(Name="image")]
         public bool Image;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="pinned")]
+        [DataMember(Name="pinned")]
         public bool Pinned;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="repeat")]
+        [DataMember(Name="repeat")]
         public int Repeat;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="removed")]
+        [DataMember(Name="removed")]
         public long Removed;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="due")]
+        [DataMember(Name="due")]
         public long Due;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="pausedAt")]
+        [DataMember(Name="pausedAt")]
         public long Paused;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="project", EmitDefaultValue=false)]
+        [DataMember(Name="project", EmitDefaultValue=false)]
         public string Project;
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class ArchiveLayout
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="order")]
+        [DataMember(Name="order")]
         public List<string> Order = new List<string>();
-        [System.Runtime.Serialization.DataMemberAttribute(Name="projects")]
+        [DataMember(Name="projects")]
         public List<ArchiveProject> Projects = new List<ArchiveProject>();
-        [System.Runtime.Serialization.DataMemberAttribute(Name="members")]
+        [DataMember(Name="members")]
         public Dictionary<string, string> Members = new Dictionary<string, string>();
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class ArchiveProject
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="id")]
+        [DataMember(Name="id")]
         public string Id;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="title")]
+        [DataMember(Name="title")]
         public string Title;
-        [System.Runtime.Serialization.DataMemberAttribute(Name="removed")]
+        [DataMember(Name="removed")]
         public long Removed;
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class AccountArchiveState
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="tasks")]
+        [DataMember(Name="tasks")]
         public Dictionary<string, long> Tasks = new Dictionary<string, long>();
-        [System.Runtime.Serialization.DataMemberAttribute(Name="agenda")]
+        [DataMember(Name="agenda")]
         public Dictionary<string, string> Agenda = new Dictionary<string, string>();
     }
     internal static void ExportArchive(string path, string password)
@@ -253,7 +253,7 @@ internal static class IndexNotesSync
                         }
                         var liveOrder = live.FirstOrDefault(item => item.Key == "order");
                         if (liveOrder != null)
-                            layout.Order = liveOrder.Value.Split(',').Where(IsProjectId).Concat(layout.Order).Distinct().ToList();
+                            layout.Order = liveOrder.Value.Split(',').Where(IsCanonicalId).Concat(layout.Order).Distinct().ToList();
                         foreach (var entry in live.Where(item => item.Key.StartsWith("pin:", StringComparison.Ordinal)))
                         {
                             var id = entry.Key.Substring(4);
@@ -381,7 +381,7 @@ internal static class IndexNotesSync
             var layout = fromJson<ArchiveLayout>("board");
             // Member values are not checked here; RestoreArchiveProjects only applies members that
             // point to an available project and a note added by this import.
-            if (layout == null || layout.Projects == null || layout.Members == null || layout.Projects.Any(item => item == null || !IsProjectId(item.Id) || item.Title == null || item.Title.Length > 80))
+            if (layout == null || layout.Projects == null || layout.Members == null || layout.Projects.Any(item => item == null || !IsCanonicalId(item.Id) || item.Title == null || item.Title.Length > 80))
                 throw new IOException("Ongeldige projectindeling.");
             var active = fromJson<List<ArchiveNote>>("notes");
             var trashed = entries.Where(name => name.StartsWith("trash-", StringComparison.Ordinal)).Select(name => fromJson<ArchiveNote>(name)).ToList();
@@ -394,7 +394,7 @@ internal static class IndexNotesSync
             // maximum FromUnixTimeMilliseconds accepts. Revision stays below 2^53 so it survives a
             // JSON double.
             foreach (var item in active.Concat(trashed).Concat(repeated))
-                if (item == null || !IsProjectId(item.Id) || string.IsNullOrWhiteSpace(item.Text) || item.Text.Length > 32000 || item.Created < 0 || item.Created > 253402300799999L || item.Repeat < 0 || item.Repeat >= RepeatLabels.Length || item.Revision < 0 || item.Revision >= 9007199254740992L || (item.Revision > 0 && !NotesInboxStorage.PathSafety.IsNonce(item.Change)) || (item.Image && (!entries.Contains("photo-" + item.Id) || !entries.Contains("preview-" + item.Id))))
+                if (item == null || !IsCanonicalId(item.Id) || string.IsNullOrWhiteSpace(item.Text) || item.Text.Length > 32000 || item.Created < 0 || item.Created > 253402300799999L || item.Repeat < 0 || item.Repeat >= RepeatLabels.Length || item.Revision < 0 || item.Revision >= 9007199254740992L || (item.Revision > 0 && !NotesInboxStorage.PathSafety.IsNonce(item.Change)) || (item.Image && (!entries.Contains("photo-" + item.Id) || !entries.Contains("preview-" + item.Id))))
                     throw new IOException("Ongeldige notitie in de back-up.");
             // Trash and repeat entries may share an id, since they are grouped below, so only
             // active notes and projects must be unique.
@@ -403,7 +403,7 @@ internal static class IndexNotesSync
             var accountState = entries.Contains("account-state") ? fromJson<AccountArchiveState>("account-state") : null;
             // Task keys are a lowercase GUID optionally followed by ":yyyy-MM-dd:N" with N from 1
             // to 8. Values are capped at 3649637.
-            if (accountState != null && (accountState.Tasks == null || accountState.Agenda == null || accountState.Tasks.Any(task => !Regex.IsMatch(task.Key, "\\A[0-9a-f]{8}(?:-[0-9a-f]{4}){3}-[0-9a-f]{12}(?::[0-9]{4}-[0-9]{2}-[0-9]{2}:[1-8])?\\z") || task.Value < 0 || task.Value > 3649637L) || accountState.Agenda.Any(rule => { AgendaRule parsedRule; return !IsProjectId(rule.Key) || !TryAgenda(rule.Value, out parsedRule) || parsedRule == null; })))
+            if (accountState != null && (accountState.Tasks == null || accountState.Agenda == null || accountState.Tasks.Any(task => !Regex.IsMatch(task.Key, "\\A[0-9a-f]{8}(?:-[0-9a-f]{4}){3}-[0-9a-f]{12}(?::[0-9]{4}-[0-9]{2}-[0-9]{2}:[1-8])?\\z") || task.Value < 0 || task.Value > 3649637L) || accountState.Agenda.Any(rule => { AgendaRule parsedRule; return !IsCanonicalId(rule.Key) || !TryAgenda(rule.Value, out parsedRule) || parsedRule == null; })))
                 throw new IOException("Ongeldige taak of herinnering in de back-up.");
             var pinned = ReadPins();
             var existing = new HashSet<string>(ReadRecords().Select(note => note.Note));
@@ -500,197 +500,197 @@ internal static class IndexNotesSync
     {
         try { writer.Write(stream, name, bytes); } finally { Array.Clear(bytes, 0, bytes.Length); }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class LiveEntry
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "key", IsRequired = true)]
+        [DataMember(Name = "key", IsRequired = true)]
         public string Key;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "value", IsRequired = true)]
+        [DataMember(Name = "value", IsRequired = true)]
         public string Value;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "rev", IsRequired = true)]
+        [DataMember(Name = "rev", IsRequired = true)]
         public long Revision;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "change", IsRequired = true)]
+        [DataMember(Name = "change", IsRequired = true)]
         public string Change;
     }
 
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class LiveDocument
     {
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public string Pending;
 
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public bool Seeded;
 
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public List<LiveEntry> Entries = new List<LiveEntry>();
     }
 
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class ProjectEntry
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "id", IsRequired = true)]
+        [DataMember(Name = "id", IsRequired = true)]
         public string Id { get; set; }
 
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "value", IsRequired = true)]
+        [DataMember(Name = "value", IsRequired = true)]
         public string Value { get; set; }
 
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "rev", IsRequired = true)]
+        [DataMember(Name = "rev", IsRequired = true)]
         public long Revision { get; set; }
 
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "change", IsRequired = true)]
+        [DataMember(Name = "change", IsRequired = true)]
         public string Change { get; set; }
     }
 
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class ProjectBoard
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "projects", IsRequired = true)]
+        [DataMember(Name = "projects", IsRequired = true)]
         public List<ProjectEntry> Projects { get; set; } = new List<ProjectEntry>();
 
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "members", IsRequired = true)]
+        [DataMember(Name = "members", IsRequired = true)]
         public List<ProjectEntry> Members { get; set; } = new List<ProjectEntry>();
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class Pairing
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="version", IsRequired=true)]
+        [DataMember(Name="version", IsRequired=true)]
         public int Version { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="url", IsRequired=true)]
+        [DataMember(Name="url", IsRequired=true)]
         public string Url { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="device", IsRequired=true)]
+        [DataMember(Name="device", IsRequired=true)]
         public string Device { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="token", IsRequired=true)]
+        [DataMember(Name="token", IsRequired=true)]
         public string Token { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="down", IsRequired=true)]
+        [DataMember(Name="down", IsRequired=true)]
         public string Key { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="up")]
+        [DataMember(Name="up")]
         public string UploadKey { get; set; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class Header
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="version", IsRequired=true)]
+        [DataMember(Name="version", IsRequired=true)]
         public int Version { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="device", IsRequired=true)]
+        [DataMember(Name="device", IsRequired=true)]
         public string Device { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="lane", IsRequired=true)]
+        [DataMember(Name="lane", IsRequired=true)]
         public string Lane { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="event", IsRequired=true)]
+        [DataMember(Name="event", IsRequired=true)]
         public string Event { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="note", IsRequired=true)]
+        [DataMember(Name="note", IsRequired=true)]
         public string Note { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="kind", IsRequired=true)]
+        [DataMember(Name="kind", IsRequired=true)]
         public string Kind { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="created", IsRequired=true)]
+        [DataMember(Name="created", IsRequired=true)]
         public long Created { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="mime", EmitDefaultValue=false)]
+        [DataMember(Name="mime", EmitDefaultValue=false)]
         public string Mime { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="revision", EmitDefaultValue=false)]
+        [DataMember(Name="revision", EmitDefaultValue=false)]
         public long Revision { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="change", EmitDefaultValue=false)]
+        [DataMember(Name="change", EmitDefaultValue=false)]
         public string Change { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="name", EmitDefaultValue=false)]
+        [DataMember(Name="name", EmitDefaultValue=false)]
         public string Name { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="thumb", EmitDefaultValue=false)]
+        [DataMember(Name="thumb", EmitDefaultValue=false)]
         public int ThumbnailSize { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="language", EmitDefaultValue=false)]
+        [DataMember(Name="language", EmitDefaultValue=false)]
         public string Language { get; set; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class Record
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="note", IsRequired=true)]
+        [DataMember(Name="note", IsRequired=true)]
         public string Note { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="created", IsRequired=true)]
+        [DataMember(Name="created", IsRequired=true)]
         public long Created { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="text", IsRequired=true)]
+        [DataMember(Name="text", IsRequired=true)]
         public string Text { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="revision", EmitDefaultValue=false)]
+        [DataMember(Name="revision", EmitDefaultValue=false)]
         public long Revision { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="change", EmitDefaultValue=false)]
+        [DataMember(Name="change", EmitDefaultValue=false)]
         public string Change { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="image", EmitDefaultValue=false)]
+        [DataMember(Name="image", EmitDefaultValue=false)]
         public bool Image { get; set; }
         internal string Date { get { return Created == 0 ? "Datum onbekend" : DateTimeOffset.FromUnixTimeMilliseconds(Created).ToLocalTime().ToString("d MMMM yyyy HH:mm"); } }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class DeletedRecord
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name="note")]
+        [DataMember(Name="note")]
         public string Note { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="created")]
+        [DataMember(Name="created")]
         public long Created { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name="deleted")]
+        [DataMember(Name="deleted")]
         public bool Deleted { get; set; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class AdminSettings
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "url", IsRequired = true)]
+        [DataMember(Name = "url", IsRequired = true)]
         public string Url { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "admin", IsRequired = true)]
+        [DataMember(Name = "admin", IsRequired = true)]
         public string Token { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "devices", IsRequired = true)]
+        [DataMember(Name = "devices", IsRequired = true)]
         public Dictionary<string, DeviceLabel> Labels { get; set; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     private sealed class DeviceLabel
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "label")]
+        [DataMember(Name = "label")]
         public string Name { get; set; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class Device
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "device", IsRequired = true)]
+        [DataMember(Name = "device", IsRequired = true)]
         public string Id { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "last_seen")]
+        [DataMember(Name = "last_seen")]
         public long? LastSeen { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "blocked")]
+        [DataMember(Name = "blocked")]
         public bool Blocked { get; set; }
         internal string Label { get; set; }
-        internal string Display { get { return (Label) + (Blocked ? " · Geblokkeerd" : LastSeen == null ? " · Wacht op eerste verbinding" : " · Laatst actief " + DateTimeOffset.FromUnixTimeSeconds(LastSeen.Value).ToLocalTime().ToString("d MMM HH:mm")); } }
+        internal string Display { get { return Label + (Blocked ? " · Geblokkeerd" : LastSeen == null ? " · Wacht op eerste verbinding" : " · Laatst actief " + DateTimeOffset.FromUnixTimeSeconds(LastSeen.Value).ToLocalTime().ToString("d MMM HH:mm")); } }
         public override string ToString() { return Display; }
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class TrashRecord
     {
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public Record Note;
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public long Removed;
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public long Due;
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [DataMember]
         public long Paused;
     }
-    [System.Runtime.Serialization.DataContractAttribute()]
+    [DataContract]
     internal sealed class ViewSettings
     {
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "mode")]
+        [DataMember(Name = "mode")]
         public int Mode;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "note-font")]
+        [DataMember(Name = "note-font")]
         public int Font;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "wallpaper")]
+        [DataMember(Name = "wallpaper")]
         public int Wallpaper;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "clock-12")]
+        [DataMember(Name = "clock-12")]
         public bool Clock12;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "warn-delete")]
+        [DataMember(Name = "warn-delete")]
         public bool Warn;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "icon")]
+        [DataMember(Name = "icon")]
         public int Icon;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "auto-group", EmitDefaultValue = false)]
+        [DataMember(Name = "auto-group", EmitDefaultValue = false)]
         public bool? AutoGroup;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "skin")]
+        [DataMember(Name = "skin")]
         public string Skin = "Mint";
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "note-size")]
+        [DataMember(Name = "note-size")]
         public int Size = 17;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "trash-hours")]
+        [DataMember(Name = "trash-hours")]
         public int Hours = 48;
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "app-language")]
+        [DataMember(Name = "app-language")]
         public string AppLanguage = "nl";
-        [System.Runtime.Serialization.DataMemberAttribute(Name = "ai-language")]
+        [DataMember(Name = "ai-language")]
         public string Language = "nl";
     }
     /// <summary>
@@ -758,7 +758,7 @@ internal static class IndexNotesSync
         var bytes = ReadFileBounded(file, 16384);
         // The key is only decoded to prove the pairing file is valid; it is cleared at once and
         // the original bytes are stored protected.
-        try { byte[] key; Validate(NotesInboxStorage.Codec.Decode<Pairing>(bytes), out key); Array.Clear(key, 0, key.Length); WriteProtected(Settings, bytes); }
+        try { byte[] key; Validate(NotesInboxStorage.Codec.Decode<Pairing>(bytes), out key); Array.Clear(key, 0, key.Length); WriteProtected(PairingPath, bytes); }
         finally { Array.Clear(bytes, 0, bytes.Length); }
     }
     internal static async Task PollAsync()
@@ -769,7 +769,7 @@ internal static class IndexNotesSync
         byte[] key = null;
         try
         {
-            var settings = ReadProtected<Pairing>(Settings, 32768);
+            var settings = ReadProtected<Pairing>(PairingPath, 32768);
             var site = Validate(settings, out key);
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25)))
             using (var client = MakeClient(settings.Token))
@@ -813,7 +813,7 @@ internal static class IndexNotesSync
         if (File.Exists(Path.Combine(Deleted, note.Note + ".dpapi"))) throw new IOException("Deze notitie is verwijderd.");
         // Reading the upload key here makes an edit fail early on a PC whose pairing cannot send,
         // instead of leaving it stuck in the outbox.
-        if (!NotesAccount.UsesLocalStore && !File.Exists(AdminPath)) { byte[] verifiedUploadKey = UploadKey(ReadProtected<Pairing>(Settings, 32768)); Array.Clear(verifiedUploadKey, 0, verifiedUploadKey.Length); }
+        if (!NotesAccount.UsesLocalStore && !File.Exists(AdminPath)) { byte[] verifiedUploadKey = UploadKey(ReadProtected<Pairing>(PairingPath, 32768)); Array.Clear(verifiedUploadKey, 0, verifiedUploadKey.Length); }
         var change = Guid.NewGuid().ToString("N");
         // The revision is at least the current Unix milliseconds and always above the previous
         // one, so local edits beat older ones even when the clock is behind.
@@ -926,11 +926,11 @@ internal static class IndexNotesSync
             if (acknowledgement.StatusCode != HttpStatusCode.NoContent) throw new IOException("Ontvangst kon niet worden bevestigd.");
         return true;
     }
-    internal static List<IndexNotesSync.Record> ReadRecords()
+    internal static List<Record> ReadRecords()
     {
         // The reparse-point check on Records runs before listing it, so files are not read through
         // a link.
-        var result = new List<IndexNotesSync.Record>(); if (!Directory.Exists(Records)) { AddPendingRecords(result); return result; } NotesInboxStorage.PathSafety.NoReparsePoints(Records);
+        var result = new List<Record>(); if (!Directory.Exists(Records)) { AddPendingRecords(result); return result; } NotesInboxStorage.PathSafety.NoReparsePoints(Records);
         foreach (var file in Directory.GetFiles(Records, "*.dpapi"))
         {
             if (File.Exists(TrashFile(Path.GetFileNameWithoutExtension(file)))) continue;
@@ -938,12 +938,12 @@ internal static class IndexNotesSync
             // A deleted marker wins over a record: the record and its photos are removed as the
             // list is built.
             if (File.Exists(deletedPath)) { File.Delete(file); Guid deletedId; if (Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "D", out deletedId)) RemovePhoto(deletedId); continue; }
-            IndexNotesSync.Record note;
-            try { note = ReadProtected<IndexNotesSync.Record>(file, 384000); }
+            Record note;
+            try { note = ReadProtected<Record>(file, 384000); }
             catch (FileNotFoundException) when (File.Exists(deletedPath)) { continue; }
             // The unused FromUnixTimeMilliseconds call throws for a Created value out of range, so
             // a corrupt record fails the read instead of showing a wrong date.
-            var timestamp = DateTimeOffset.FromUnixTimeMilliseconds(note.Created); if (File.Exists(deletedPath)) continue; result.Add(note);
+            DateTimeOffset.FromUnixTimeMilliseconds(note.Created); if (File.Exists(deletedPath)) continue; result.Add(note);
         }
         // Newest first by Created; pending outbox edits are merged after sorting, so new pending
         // notes end up at the end.
@@ -1094,7 +1094,7 @@ internal static class IndexNotesSync
         // The file is written to a temporary file, flushed to disk and then swapped in. Without
         // replace a losing race with another writer is ignored, except for the pairing file, where
         // the error is rethrown.
-        try { using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { var data = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser); file.Write(data, 0, data.Length); file.Flush(true); } if (replace && File.Exists(path)) File.Replace(temporary, path, null); else { try { File.Move(temporary, path); } catch (IOException) when (!replace && File.Exists(path) && !NotesInboxStorage.PathSafety.Equal(Settings, path)) { /* A concurrent create or replace won without changing the accepted file. */ } } }
+        try { using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { var data = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser); file.Write(data, 0, data.Length); file.Flush(true); } if (replace && File.Exists(path)) File.Replace(temporary, path, null); else { try { File.Move(temporary, path); } catch (IOException) when (!replace && File.Exists(path) && !NotesInboxStorage.PathSafety.Equal(PairingPath, path)) { /* A concurrent create or replace won without changing the accepted file. */ } } }
         finally { if (File.Exists(temporary)) File.Delete(temporary); Array.Clear(plain, 0, plain.Length); }
     }
     private static readonly string Root = Path.Combine(NotesAccount.Home, "database");
@@ -1111,7 +1111,7 @@ internal static class IndexNotesSync
     }
     internal static void SetRepeat(string id, int choice)
     {
-        if (!IsProjectId(id) || choice < 0 || choice >= RepeatLabels.Length)
+        if (!IsCanonicalId(id) || choice < 0 || choice >= RepeatLabels.Length)
             throw new IOException("Ongeldige herhaling.");
         SetLive("repeat:" + id, choice.ToString(System.Globalization.CultureInfo.InvariantCulture));
         WriteProtected(RepeatFile(id), NotesInboxStorage.Codec.Encode(choice), true);
@@ -1128,7 +1128,7 @@ internal static class IndexNotesSync
     {
         EnsureProjectEditing();
         // Trashing a note twice is ignored; the first Removed time is kept.
-        if (!IsProjectId(note.Note) || File.Exists(TrashFile(note.Note))) return; var removed = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        if (!IsCanonicalId(note.Note) || File.Exists(TrashFile(note.Note))) return; var removed = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (note.Image) WriteProtected(Path.Combine(TrashFolder, note.Note + ".photo"), ReadPhoto(note.Note, false), true);
         var trash = new TrashRecord { Note = note, Removed = removed, Due = RepeatDue(ReadRepeat(note.Note), removed) }; WriteProtected(TrashFile(note.Note), NotesInboxStorage.Codec.Encode(trash));
         // If the delete job cannot be queued, the trash record is removed again so the note does
@@ -1145,11 +1145,11 @@ internal static class IndexNotesSync
         var note = ReadProtected<Record>(destination, 384000); if (note.Image) WriteProtected(Path.Combine(TrashFolder, id + ".photo"), ReadPhoto(id, false), true);
         WriteProtected(TrashFile(id), NotesInboxStorage.Codec.Encode(new TrashRecord { Note = note, Removed = removed, Due = RepeatDue(ReadRepeat(id), removed) }));
     }
-    internal static List<IndexNotesSync.TrashRecord> ReadTrash()
+    internal static List<TrashRecord> ReadTrash()
     {
-        if (!Directory.Exists(TrashFolder)) return new List<IndexNotesSync.TrashRecord>();
-        IEnumerable<IndexNotesSync.TrashRecord> items = Directory.GetFiles(TrashFolder, "*.dpapi").Select(path => ReadProtected<IndexNotesSync.TrashRecord>(path, 400000));
-        IndexNotesSync.TrashRecord liveTrash(IndexNotesSync.TrashRecord entry, string value)
+        if (!Directory.Exists(TrashFolder)) return new List<TrashRecord>();
+        IEnumerable<TrashRecord> items = Directory.GetFiles(TrashFolder, "*.dpapi").Select(path => ReadProtected<TrashRecord>(path, 400000));
+        TrashRecord liveTrash(TrashRecord entry, string value)
         {
             // "gone" removes the local trash files at read time and drops the entry.
             if (value == "gone")
@@ -1177,7 +1177,7 @@ internal static class IndexNotesSync
             items = items.Select(entry => liveTrash(entry, LiveValue("trash:" + entry.Note.Note))).Where(entry => entry != null);
         return items.OrderByDescending(entry => entry.Removed).ToList();
     }
-    internal static void SetRepeatPaused(IndexNotesSync.TrashRecord entry)
+    internal static void SetRepeatPaused(TrashRecord entry)
     {
         if (entry.Due <= 0) return; var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // Pausing stores the moment; resuming moves Due forward by the paused time. Example: due
@@ -1185,7 +1185,7 @@ internal static class IndexNotesSync
         if (entry.Paused == 0) entry.Paused = now; else { entry.Due = now + Math.Max(0, entry.Due - entry.Paused); entry.Paused = 0; }
         SetLive("trash:" + entry.Note.Note, TrashTiming(entry)); WriteProtected(TrashFile(entry.Note.Note), NotesInboxStorage.Codec.Encode(entry), true);
     }
-    internal static void RestoreTrash(IndexNotesSync.TrashRecord entry)
+    internal static void RestoreTrash(TrashRecord entry)
     {
         EnsureProjectEditing();
         // Re-reads the trash so that an entry already purged, or marked "gone" by another device,
@@ -1258,7 +1258,7 @@ internal static class IndexNotesSync
     }
     internal static bool HasSyncDeletion(string id)
     {
-        return IsProjectId(id) && File.Exists(DeletedPath(id));
+        return IsCanonicalId(id) && File.Exists(DeletedPath(id));
     }
     internal static void ApplyAccountNote(NotesAccountSync.Note note)
     {
@@ -1316,7 +1316,7 @@ internal static class IndexNotesSync
             var selected = ReadProtected<int>(DesktopWallpaperPath, 4096);
             // Only values 51 to 95 are desktop-only wallpapers; anything else falls back to the
             // shared choice.
-            return selected > 50 && selected <= 95 ? selected : shared;
+            return selected > NotesWallpapers.SharedCount && selected <= NotesWallpapers.LastDesktop ? selected : shared;
         }
         catch (Exception error) when (error is IOException || error is SerializationException || error is UnauthorizedAccessException || error is CryptographicException)
         {
@@ -1325,8 +1325,8 @@ internal static class IndexNotesSync
     }
     internal static void SaveDesktopWallpaper(int selected)
     {
-        if (NotesWallpapers.HasDesktop && (selected > 50 || File.Exists(DesktopWallpaperPath)))
-            WriteProtected(DesktopWallpaperPath, NotesInboxStorage.Codec.Encode(selected > 50 ? selected : 0), true);
+        if (NotesWallpapers.HasDesktop && (selected > NotesWallpapers.SharedCount || File.Exists(DesktopWallpaperPath)))
+            WriteProtected(DesktopWallpaperPath, NotesInboxStorage.Codec.Encode(selected > NotesWallpapers.SharedCount ? selected : 0), true);
     }
     internal static ViewSettings ReadViewSettings()
     {
@@ -1353,7 +1353,7 @@ internal static class IndexNotesSync
     }
     private static void ValidateViewSettings(ViewSettings settings)
     {
-        if (settings == null || settings.Hours < 1 || settings.Size < 12 || settings.Size > 32 || settings.Mode < 0 || settings.Mode > 2 || settings.Font < 0 || settings.Font > 9 || settings.Language == null || !new[] { "nl", "en", "de", "fr", "es" }.Contains(settings.Language) || !new[] { "", "nl", "en", "de" }.Contains(settings.AppLanguage) || settings.Wallpaper < 0 || settings.Wallpaper > 50 || !new[] { "Light", "Matrix", "Island", "Beach", "Mint", "Sand", "Peach", "Slate", "Night" }.Contains(settings.Skin))
+        if (settings == null || settings.Hours < 1 || settings.Size < 12 || settings.Size > 32 || settings.Mode < 0 || settings.Mode > 2 || settings.Font < 0 || settings.Font > 9 || settings.Language == null || !new[] { "nl", "en", "de", "fr", "es" }.Contains(settings.Language) || !new[] { "", "nl", "en", "de" }.Contains(settings.AppLanguage) || settings.Wallpaper < 0 || settings.Wallpaper > NotesWallpapers.SharedCount || !new[] { "Light", "Matrix", "Island", "Beach", "Mint", "Sand", "Peach", "Slate", "Night" }.Contains(settings.Skin))
             throw new IOException("Ongeldige Notes-instellingen.");
     }
     private static string CompletedTasksPath { get { return Path.Combine(Root, "completed-tasks.dpapi"); } }
@@ -1368,7 +1368,7 @@ internal static class IndexNotesSync
                     var parts = line.Split('\t');
                     // Keys are a project id, optionally with a ":" suffix, up to 64 characters; a
                     // bad count gives 0 rather than dropping the task.
-                    if (IsProjectId(parts[0].Split(':')[0]) && parts[0].Length <= 64)
+                    if (IsCanonicalId(parts[0].Split(':')[0]) && parts[0].Length <= 64)
                     {
                         long completed;
                         // Errors reading the file give an empty or partial list instead of
@@ -1497,8 +1497,7 @@ internal static class IndexNotesSync
     {
         if (!File.Exists(LivePath))
             return new List<LiveEntry>();
-        var protectedData = ReadFileBounded(LivePath, 2113536);
-        var bytes = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
+        var bytes = ProtectedData.Unprotect(ReadFileBounded(LivePath, 2113536), Entropy, DataProtectionScope.CurrentUser);
         try { return DecodeLive<List<LiveEntry>>(bytes); }
         finally { Array.Clear(bytes, 0, bytes.Length); }
     }
@@ -1549,8 +1548,7 @@ internal static class IndexNotesSync
         if (liveCache != null) return liveCache;
         if (!File.Exists(LivePath))
             return liveCache = new LiveDocument();
-        var protectedData = ReadFileBounded(LivePath, 2113536);
-        var bytes = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
+        var bytes = ProtectedData.Unprotect(ReadFileBounded(LivePath, 2113536), Entropy, DataProtectionScope.CurrentUser);
         try { return liveCache = DecodeLive<LiveDocument>(bytes); }
         finally { Array.Clear(bytes, 0, bytes.Length); }
     }
@@ -1593,7 +1591,7 @@ internal static class IndexNotesSync
             var entries = document.Entries.ToDictionary(x => x.Key, StringComparer.Ordinal);
             // All fields changed together get one revision and one change id, above every existing
             // revision, so they travel and win as a group.
-            var change = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), document.Entries.Select(x => x.Revision).DefaultIfEmpty(0).Max() + 1);
+            var revision = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), document.Entries.Select(x => x.Revision).DefaultIfEmpty(0).Max() + 1);
             var changeId = Guid.NewGuid().ToString("N");
             var changed = false;
             foreach (var field in fields)
@@ -1602,7 +1600,7 @@ internal static class IndexNotesSync
                 // Unchanged values are skipped, so an idempotent call creates no pending change.
                 if (!entries.TryGetValue(field.Key, out current) || current.Value != field.Value)
                 {
-                    entries[field.Key] = new LiveEntry { Key = field.Key, Value = field.Value, Revision = change, Change = changeId };
+                    entries[field.Key] = new LiveEntry { Key = field.Key, Value = field.Value, Revision = revision, Change = changeId };
                     changed = true;
                 }
             }
@@ -1625,7 +1623,7 @@ internal static class IndexNotesSync
             var entries = new Dictionary<string, LiveEntry>(StringComparer.Ordinal);
             // Seeded values get revision 1, so any real change from another device beats them.
             Action<string, string> add = (key, value) => entries[key] = new LiveEntry { Key = key, Value = value, Revision = 1, Change = change };
-            foreach (var id in ReadPins()) if (IsProjectId(id)) add("pin:" + id, "1");
+            foreach (var id in ReadPins()) if (IsCanonicalId(id)) add("pin:" + id, "1");
             foreach (var note in ReadRecords())
             {
                 var repeat = ReadRepeat(note.Note);
@@ -1673,17 +1671,17 @@ internal static class IndexNotesSync
             var plain = new byte[metaBytes.Length + 1 + data.Length];
             try
             {
-                if (data.Length > 2097152) throw new IOException("Synchronisatiegegevens zijn te groot.");
+                if (data.Length > LiveLimit) throw new IOException("Synchronisatiegegevens zijn te groot.");
                 Buffer.BlockCopy(metaBytes, 0, plain, 0, metaBytes.Length);
                 plain[metaBytes.Length] = 10;
                 Buffer.BlockCopy(data, 0, plain, metaBytes.Length + 1, data.Length);
                 using (var payload = new ByteArrayContent(SealFernet(key, plain)))
-                using (var value = await client.PutAsync(new Uri(site, "v1/" + settings.Device + "/live-up/" + delivery), payload, cancel).ConfigureAwait(false))
+                using (var response = await client.PutAsync(new Uri(site, "v1/" + settings.Device + "/live-up/" + delivery), payload, cancel).ConfigureAwait(false))
                 {
                     // A 404 means the relay does not offer live sync; nothing is marked sent.
-                    if (value.StatusCode == HttpStatusCode.NotFound)
+                    if (response.StatusCode == HttpStatusCode.NotFound)
                         return;
-                    value.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
                 }
                 lock (LiveGate)
                 {
@@ -1701,7 +1699,7 @@ internal static class IndexNotesSync
     private static void ReceiveLive(Header header, byte[] wire, int start)
     {
         var length = wire.Length - start;
-        if (header.Kind != "live" || header.Mime != "application/json" || length <= 0 || length > 2097152)
+        if (header.Kind != "live" || header.Mime != "application/json" || length <= 0 || length > LiveLimit)
             throw new IOException("Ongeldige synchronisatiegegevens.");
         var data = new byte[length];
         Buffer.BlockCopy(wire, start, data, 0, length);
@@ -1740,7 +1738,7 @@ internal static class IndexNotesSync
         // Revisions must lie between 1 and 2^53 - 1 and values be at most 524288 characters.
         if (x == null || x.Key == null || x.Value == null || x.Value.Length > 524288 || x.Revision < 1 || x.Revision >= 9007199254740992L || !NotesInboxStorage.PathSafety.IsNonce(x.Change)) return false;
         if (x.Key == "order")
-            return x.Value.Length == 0 || x.Value.Split(',').All(IsProjectId);
+            return x.Value.Length == 0 || x.Value.Split(',').All(IsCanonicalId);
         if (x.Key == "settings")
         {
             try { ValidateViewSettings(NotesInboxStorage.Codec.Decode<ViewSettings>(NotesInboxStorage.Codec.Utf8.GetBytes(x.Value))); return true; }
@@ -1749,7 +1747,7 @@ internal static class IndexNotesSync
         // All other keys must be "prefix:" followed by a project id in lowercase D format; unknown
         // prefixes are rejected.
         var separator = x.Key.IndexOf(':');
-        if (separator < 0 || !IsProjectId(x.Key.Substring(separator + 1)))
+        if (separator < 0 || !IsCanonicalId(x.Key.Substring(separator + 1)))
             return false;
         var prefix = x.Key.Substring(0, separator);
         if (prefix == "pin") return x.Value == "0" || x.Value == "1";
@@ -1775,7 +1773,7 @@ internal static class IndexNotesSync
     private static void KeepAcceptedText(Record note)
     {
         if (File.Exists(DeletedPath(note.Note))) return;
-        var path = Path.Combine(Records, note.Note + ".dpapi"); var previous = File.Exists(path) ? ReadProtected<IndexNotesSync.Record>(path, 384000) : null;
+        var path = Path.Combine(Records, note.Note + ".dpapi"); var previous = File.Exists(path) ? ReadProtected<Record>(path, 384000) : null;
         if (Newer(note, previous)) WriteProtected(path, NotesInboxStorage.Codec.Encode(note), true);
     }
     private static void AddPendingRecords(List<Record> records)
@@ -1790,7 +1788,7 @@ internal static class IndexNotesSync
     private static readonly string Records = Path.Combine(Root, "records");
     private static readonly string Deleted = Path.Combine(Root, "deleted");
     private static readonly string Images = Path.Combine(Root, "images");
-    private static readonly string Settings = Path.Combine(Root, "desktop.dpapi");
+    private static readonly string PairingPath = Path.Combine(Root, "desktop.dpapi");
     private static readonly string AdminPath = Path.Combine(Root, "admin.dpapi");
     private static readonly string Outgoing = Path.Combine(Root, "outgoing");
     private static readonly string Pins = Path.Combine(Root, "pins.dpapi");
@@ -1799,7 +1797,7 @@ internal static class IndexNotesSync
     private static readonly object ProjectsGate = new object();
     private static readonly byte[] JpegSignature = { 255, 216, 255 };
     private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-    private static IndexNotesSync.ProjectBoard ValidateBoard(IndexNotesSync.ProjectBoard board)
+    private static ProjectBoard ValidateBoard(ProjectBoard board)
     {
         if (board == null) throw new IOException("Ongeldige projectindeling.");
         ValidateEntries(board.Projects, true); ValidateEntries(board.Members, false);
@@ -1812,7 +1810,7 @@ internal static class IndexNotesSync
         // Each id appears once per list, revisions are 1 to 2^53 - 1, titles are at most 80
         // characters, and a membership value must be a project id; null means removed.
         foreach (var entry in entries)
-            if (entry == null || !IsProjectId(entry.Id) || !ids.Add(entry.Id) || !NotesInboxStorage.PathSafety.IsNonce(entry.Change) || entry.Revision <= 0 || entry.Revision > ProjectRevisionLimit || (entry.Value != null && (projects ? entry.Value.Length > 80 : !IsProjectId(entry.Value))))
+            if (entry == null || !IsCanonicalId(entry.Id) || !ids.Add(entry.Id) || !NotesInboxStorage.PathSafety.IsNonce(entry.Change) || entry.Revision <= 0 || entry.Revision > ProjectRevisionLimit || (entry.Value != null && (projects ? entry.Value.Length > 80 : !IsCanonicalId(entry.Value))))
                 throw new IOException("Ongeldige projectwijziging.");
     }
     private static readonly Regex HttpsPath = new Regex(@"\A/(?:[A-Za-z0-9_-]+/)*\z");
@@ -1822,7 +1820,7 @@ internal static class IndexNotesSync
     /// Only the lowercase, hyphenated D form counts, so the same id never appears under two
     /// spellings.
     /// </summary>
-    private static bool IsProjectId(string value) { Guid id; return Guid.TryParseExact(value, "D", out id) && id.ToString("D") == value; }
+    private static bool IsCanonicalId(string value) { Guid id; return Guid.TryParseExact(value, "D", out id) && id.ToString("D") == value; }
     private static ProjectBoard MergeProjects(ProjectBoard current, ProjectBoard incoming) { return new ProjectBoard { Projects = MergeProjectEntries(current.Projects, incoming.Projects), Members = MergeProjectEntries(current.Members, incoming.Members) }; }
     private static List<ProjectEntry> MergeProjectEntries(IEnumerable<ProjectEntry> current, IEnumerable<ProjectEntry> incoming)
     {
@@ -1859,7 +1857,7 @@ internal static class IndexNotesSync
         }
     }
     private static string SaveProjectChange(ProjectBoard change, string eventId) { var path = Path.Combine(ProjectOutbox, eventId + ".dpapi"); WriteProtected(path, NotesInboxStorage.Codec.Encode(change)); return path; }
-    private static void EnsureProjectEditing() { if (!CanEdit) throw new IOException("Koppel deze pc om projecten te synchroniseren."); if (!NotesAccount.UsesLocalStore && !File.Exists(AdminPath)) { byte[] key = UploadKey(ReadProtected<Pairing>(Settings, 32768)); Array.Clear(key, 0, key.Length); } }
+    private static void EnsureProjectEditing() { if (!CanEdit) throw new IOException("Koppel deze pc om projecten te synchroniseren."); if (!NotesAccount.UsesLocalStore && !File.Exists(AdminPath)) { byte[] key = UploadKey(ReadProtected<Pairing>(PairingPath, 32768)); Array.Clear(key, 0, key.Length); } }
     private static ProjectEntry ProjectChange(ProjectBoard board, string id, string value)
     {
         var previous = board.Projects.Concat(board.Members).Select(entry => entry.Revision).DefaultIfEmpty(0).Max();
@@ -1885,7 +1883,7 @@ internal static class IndexNotesSync
             var changes = new ProjectBoard();
             foreach (var id in notes.Distinct(StringComparer.Ordinal))
             {
-                if (!IsProjectId(id) || File.Exists(DeletedPath(id))) throw new IOException("De notitie is niet beschikbaar.");
+                if (!IsCanonicalId(id) || File.Exists(DeletedPath(id))) throw new IOException("De notitie is niet beschikbaar.");
                 ProjectEntry current; members.TryGetValue(id, out current);
                 // Only notes whose project really changes get an entry.
                 if (current?.Value != project) changes.Members.Add(ProjectChange(board, id, project));
@@ -1909,7 +1907,7 @@ internal static class IndexNotesSync
     private static void SaveProjectPacket(Header header, byte[] wire, int start)
     {
         var length = wire.Length - start;
-        if (header.Kind != "projects" || header.Mime != "application/json" || length <= 0 || length > 2097152)
+        if (header.Kind != "projects" || header.Mime != "application/json" || length <= 0 || length > ProjectLimit)
             throw new IOException("Ongeldig projectbericht.");
         var bytes = new byte[length];
         Buffer.BlockCopy(wire, start, bytes, 0, length);
@@ -1923,7 +1921,7 @@ internal static class IndexNotesSync
     private static void SaveSyncedProjects(ProjectBoard board)
     {
         var bytes = NotesInboxStorage.Codec.Encode(board);
-        if (bytes.Length > 2097152) { Array.Clear(bytes, 0, bytes.Length); throw new IOException("Projectindeling is te groot."); }
+        if (bytes.Length > ProjectLimit) { Array.Clear(bytes, 0, bytes.Length); throw new IOException("Projectindeling is te groot."); }
         WriteProtected(ProjectsFile, bytes, true);
     }
     private static async Task SendProjectsAsync(HttpClient client, Uri site, Pairing settings, CancellationToken cancel)
@@ -1962,7 +1960,7 @@ internal static class IndexNotesSync
         var meta = NotesInboxStorage.Codec.Encode(header); var data = NotesInboxStorage.Codec.Encode(delta); var packet = new byte[meta.Length + 1 + data.Length];
         try
         {
-            if (data.Length > 2097152) throw new IOException("Projectindeling is te groot.");
+            if (data.Length > ProjectLimit) throw new IOException("Projectindeling is te groot.");
             Buffer.BlockCopy(meta, 0, packet, 0, meta.Length); packet[meta.Length] = 10; Buffer.BlockCopy(data, 0, packet, meta.Length + 1, data.Length);
             return SealFernet(key, packet);
         }
