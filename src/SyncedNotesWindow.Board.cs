@@ -140,8 +140,8 @@ if(IndexNotesSync.LiveValue("settings")!=appliedSettings)ApplyViewSettings();
 // is shown.
 if(warning.Length==0)try{await Task.Run(()=>IndexNotesSync.MaintainTrash(viewSettings.Hours));}
 catch{if(warning.Length==0)warning="De prullenbak kon niet worden bijgewerkt.";}
-var latest=await Task.Run(IndexNotesSync.ReadRecords);records=latest;
-try{var assignments=await Task.Run(IndexNotesSync.ReadProjects);projects=assignments;}
+records=await Task.Run(IndexNotesSync.ReadRecords);
+try{projects=await Task.Run(IndexNotesSync.ReadProjects);}
 catch{warning="De projectindeling kon niet worden gelezen.";}
 pinned=IndexNotesSync.ReadPins();
 UpdateLiveLabel(warning.Length==0);
@@ -177,16 +177,16 @@ var horizon=DateTime.Today.AddDays(3);
 var entries=IndexNotesSync.ReadAgenda().Select(item=>
 {
 // An agenda item whose note is not among the current records is shown from its own stored text.
-var next=currentNotes.TryGetValue(item.Key,out var current)?current:new(){Note=item.Key,Text=item.Value.Text};
-return(next,item.Value,Date:NextAgendaDate(item.Key,item.Value));
-}).Where(item=>item.Date<=horizon&&item.next.Text.IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0)
+var note=currentNotes.TryGetValue(item.Key,out var current)?current:new(){Note=item.Key,Text=item.Value.Text};
+return(Note:note,Rule:item.Value,Date:NextAgendaDate(item.Key,item.Value));
+}).Where(item=>item.Date<=horizon&&item.Note.Text.IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0)
 .OrderBy(item=>item.Date).ToArray();
 // The signature covers everything that changes the board: each note's change stamp, pin state and
 // project and completion, each agenda entry's date, interval and text, and each project's name.
 if(completedTasks==null)completedTasks=IndexNotesSync.ReadCompletedTasks();
 var signature=ordered.Select(note=>note.Note+":"+note.Change+":"+pinned.Contains(note.Note)+":"+completedTasks.ContainsKey(note.Note)+":"+
 (membership.TryGetValue(note.Note,out var projectId)?projectId:""))
-.Concat(entries.Select(item=>item.next.Note+":"+item.Date.ToString("yyyy-MM-dd")+":"+item.Item2.Interval+":"+item.next.Text))
+.Concat(entries.Select(item=>item.Note.Note+":"+item.Date.ToString("yyyy-MM-dd")+":"+item.Rule.Interval+":"+item.Note.Text))
 .Concat(active.Values.Select(project=>project.Id+":"+project.Value)).ToArray();
 // Skip the rebuild when nothing in the signature changed. The rebuild still runs while both panels
 // are empty, and for an empty signature with no query, so the empty-state panel gets drawn.

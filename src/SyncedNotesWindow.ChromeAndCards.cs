@@ -16,12 +16,11 @@ sealed partial class SyncedNotesWindow : Window
         // Ids that are not GUIDs all fall back to palette slot 0. The mask clears the sign bit, so
         // the modulo never gives a negative index.
         Guid g; int i = Guid.TryParse(id, out g) ? (g.GetHashCode() & 0x7fffffff) % palette.Length : 0;
-        uint v = palette[i];
         // High contrast returns the system window brush and skips the tint entirely.
         if (SystemParameters.HighContrast) return SystemColors.WindowBrush;
         // The index picks from both palette and AndroidDarkCards, so AndroidDarkCards must have at
         // least as many entries as palette.
-        uint tone = dark ? AndroidDarkCards[i] : v;
+        uint tone = dark ? AndroidDarkCards[i] : palette[i];
         var tonal = System.Windows.Media.Color.FromRgb((byte)(tone >> 16), (byte)(tone >> 8), (byte)tone);
         System.Windows.Media.Color Mix(uint tint, double amount)
         {
@@ -51,8 +50,8 @@ sealed partial class SyncedNotesWindow : Window
         // Dark mode always uses row 8 of AndroidLighter and ignores skin. Each row needs at least
         // five columns in the order Paper, Ink, Muted, Accent, Rule.
         int variant = dark ? 8 : skin;
-        var android = new[] { PaperKey, InkKey, MutedKey, AccentKey, RuleKey };
-        for (int i = 0; i < android.Length; i++) Resources[android[i]] = Tint(AndroidLighter[variant, i]);
+        var keys = new[] { PaperKey, InkKey, MutedKey, AccentKey, RuleKey };
+        for (int i = 0; i < keys.Length; i++) Resources[keys[i]] = Tint(AndroidLighter[variant, i]);
         Resources[ActiveKey] = Tint(dark ? 0x86CF9Cu : 0x267C50u);
         // The control tone reuses column 4, the Rule colour, of the same row.
         Resources[ControlToneKey] = Tint(AndroidLighter[variant, 4]);

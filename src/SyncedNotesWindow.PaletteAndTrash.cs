@@ -39,7 +39,7 @@ internal sealed partial class SyncedNotesWindow : Window
     /// survive emptying the bin. The trash is re-read here rather than taken from what is on
     /// screen.
     /// </summary>
-    void PurgeTrashClicked()
+    void EmptyTrash()
     {
         IndexNotesSync.PurgeTrashEntries(IndexNotesSync.ReadTrash().Where(entry => entry.Due == 0));
     }
@@ -50,7 +50,7 @@ internal sealed partial class SyncedNotesWindow : Window
     private async Task PurgeTrashAsync(StackPanel content, Window dialog)
     {
         if (!ConfirmRemoval(dialog, "Prullenbak legen", "Alle notities in de prullenbak worden definitief verwijderd.", "Definitief verwijderen", true)) return;
-        await Task.Run(PurgeTrashClicked);
+        await Task.Run(EmptyTrash);
         RenderRemindersAndTrash(content, false, dialog);
     }
     /// <summary>
@@ -230,7 +230,7 @@ internal sealed partial class SyncedNotesWindow : Window
         {
             // Categories map to fixed index ranges: 0 is 0–50, 1 is 51–75, and 2 runs from 76 to
             // the last name.
-            int start = category == 2 ? 76 : category == 1 ? 51 : 0, end = category == 2 ? names.Length - 1 : category == 1 ? 75 : 50;
+            int start = category == 2 ? NotesWallpapers.FirstGalaxy : category == 1 ? NotesWallpapers.SharedCount + 1 : 0, end = category == 2 ? names.Length - 1 : category == 1 ? NotesWallpapers.FirstGalaxy - 1 : NotesWallpapers.SharedCount;
             for (int index = 0; index < list.Items.Count; index++)
             {
                 // Until "show all" is chosen, only the first six of the category are shown, plus
@@ -287,7 +287,7 @@ internal sealed partial class SyncedNotesWindow : Window
             var menu = new ContextMenu { PlacementTarget = button, Placement = PlacementMode.Bottom };
             // The callback is created once and reused on every menu opening, so each menu gets the
             // same delegate instance.
-            owner.PopulateRepeatMenu(menu, note, menuChanged ?? (menuChanged = new Action(OnRepeatChanged)));
+            owner.PopulateRepeatMenu(menu, note, menuChanged ?? (menuChanged = OnRepeatChanged));
             button.ContextMenu = menu;
             menu.IsOpen = true;
         }

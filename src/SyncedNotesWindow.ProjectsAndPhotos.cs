@@ -19,7 +19,7 @@ internal sealed partial class SyncedNotesWindow : Window
     private FrameworkElement Section(string title, string project, Panel cards)
     {
         StackPanel body = new StackPanel();
-        DockPanel title_row = new DockPanel();
+        DockPanel titleRow = new DockPanel();
         Button removeProject = null;
         if (project != null && IndexNotesSync.CanEdit)
         {
@@ -49,10 +49,10 @@ internal sealed partial class SyncedNotesWindow : Window
         }
         if (project == null)
         {
-            title_row.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.SemiBold,
+            titleRow.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.SemiBold,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
         }
-        if (title_row.Children.Count > 0) body.Children.Add(title_row);
+        if (titleRow.Children.Count > 0) body.Children.Add(titleRow);
         body.Children.Add(cards);
         Border frame = GroupFrame(body, project != null);
         // In high contrast the system brushes from GroupFrame are kept so the group stays visible.

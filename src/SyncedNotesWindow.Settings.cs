@@ -27,14 +27,14 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             foreach (var key in new[] { PaperKey, TaskSurfaceKey, InkKey, MutedKey, AccentKey, RuleKey,
                                         ControlToneKey, OnAccentKey })
                 dialog.Resources[key] = Resources[key];
-            var title_panel = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(20, 15, 16, 10) };
+            var titlePanel = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(20, 15, 16, 10) };
             var close = new System.Windows.Controls.Button { IsCancel = true };
             StyleIcon(close, "\uE711", title + " sluiten", 15);
             close.Background = System.Windows.Media.Brushes.Transparent;
             close.Foreground = (System.Windows.Media.Brush)Resources[InkKey];
             System.Windows.Controls.DockPanel.SetDock(close, System.Windows.Controls.Dock.Right);
-            title_panel.Children.Add(close);
-            title_panel.Children.Add(new System.Windows.Controls.TextBlock
+            titlePanel.Children.Add(close);
+            titlePanel.Children.Add(new System.Windows.Controls.TextBlock
             { Text = title, FontSize = 30, FontWeight = System.Windows.FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center });
             // This relies on PanelWindow's layout: the content is a ScrollViewer wrapping a
             // StackPanel. Both casts throw for any other window.
@@ -47,7 +47,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             page.UseSlimScrollBar(MutedKey, AccentKey);
             var layout = new System.Windows.Controls.DockPanel { Background = dialog.Background };
             var heading = new System.Windows.Controls.StackPanel();
-            heading.Children.Add(title_panel);
+            heading.Children.Add(titlePanel);
             System.Windows.Controls.DockPanel.SetDock(heading, System.Windows.Controls.Dock.Top);
             layout.Children.Add(heading);
             if (save != null)
@@ -60,15 +60,15 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
                 save.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, OnAccentKey);
                 save.Margin = new System.Windows.Thickness(0); save.Padding = new System.Windows.Thickness(16, 12, 16, 12);
                 save.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-                var action_strip = new System.Windows.Controls.Border
+                var actionStrip = new System.Windows.Controls.Border
                 {
                     Child = save, Background = (System.Windows.Media.Brush)Resources[PaperKey],
                     BorderBrush = (System.Windows.Media.Brush)Resources[RuleKey],
                     BorderThickness = new System.Windows.Thickness(0, 1, 0, 0),
                     Padding = new System.Windows.Thickness(18, 10, 18, 12)
                 };
-                System.Windows.Controls.DockPanel.SetDock(action_strip, System.Windows.Controls.Dock.Bottom);
-                layout.Children.Add(action_strip);
+                System.Windows.Controls.DockPanel.SetDock(actionStrip, System.Windows.Controls.Dock.Bottom);
+                layout.Children.Add(actionStrip);
             }
             layout.Children.Add(page);
             dialog.Content = layout;
@@ -194,7 +194,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             list.SelectedIndex = Math.Max(0, Math.Min(IndexNotesSync.ReadDesktopWallpaper(viewSettings.Wallpaper), names.Length - 1));
             // Picks the starting category from the selected index: 76 and up gives 2, 51–75 gives
             // 1, anything else gives 0.
-            var category = list.SelectedIndex >= 76 ? 2 : (list.SelectedIndex > 50 ? 1 : 0);
+            var category = WallpaperMenu.Category(list.SelectedIndex);
             var categories = new System.Windows.Controls.WrapPanel();
             if (NotesWallpapers.HasDesktop) panel.Children.Add(categories);
             panel.Children.Add(list);
@@ -221,9 +221,9 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
                         {
                             // Scrolls to the container for this entry. Containers exist only after
                             // the list has generated them, which is why this waits for Loaded.
-                            for (int group = 0; group < list.ItemContainerGenerator.Items.Count; group++)
-                                if (Equals(list.ItemContainerGenerator.Items[group], entry))
-                                    ((System.Windows.Controls.ListBoxItem)list.ItemContainerGenerator.ContainerFromIndex(group)).BringIntoView();
+                            for (int position = 0; position < list.ItemContainerGenerator.Items.Count; position++)
+                                if (Equals(list.ItemContainerGenerator.Items[position], entry))
+                                    ((System.Windows.Controls.ListBoxItem)list.ItemContainerGenerator.ContainerFromIndex(position)).BringIntoView();
                             list.Loaded -= loaded;
                         };
                         list.Loaded += loaded;
@@ -231,7 +231,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
                 }
                 // Images load only for indices up to 50. The second argument tells the reader
                 // whether the tile is currently shown.
-                for (int index = 0; index <= 50; index++) if (pictures[index] != null)
+                for (int index = 0; index <= NotesWallpapers.SharedCount; index++) if (pictures[index] != null)
                     pictures[index].Source = NotesWallpapers.Read(index, showAll || WallpaperMenu.Category(index) == category);
                 // Render runs before this label is set the first time only if more is still null,
                 // hence the null check.
@@ -362,13 +362,13 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             var appearance = SettingsGroup(panel, "Weergave");
             var mode = Choice(appearance, "Thema", new object[] { "Systeem", "Licht", "Donker" }, viewSettings.Mode);
             var skin = Choice(appearance, "Kleurstijl", skinLabels, System.Array.IndexOf(skinNames, viewSettings.Skin));
-            var icon = Choice(appearance, "App-icoon", NotesInboxIcons.Names.Select((name_icon, index_icon) =>
+            var icon = Choice(appearance, "App-icoon", NotesInboxIcons.Names.Select((iconName, iconIndex) =>
             {
                 var item = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-                item.Children.Add(new System.Windows.Controls.Image { Source = NotesInboxIcons.Get(index_icon), Width = 24, Height = 24, Margin = new System.Windows.Thickness(0, 0, 7, 0) });
-                item.Children.Add(new System.Windows.Controls.TextBlock { Text = name_icon, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+                item.Children.Add(new System.Windows.Controls.Image { Source = NotesInboxIcons.Get(iconIndex), Width = 24, Height = 24, Margin = new System.Windows.Thickness(0, 0, 7, 0) });
+                item.Children.Add(new System.Windows.Controls.TextBlock { Text = iconName, VerticalAlignment = System.Windows.VerticalAlignment.Center });
                 var entry = new System.Windows.Controls.ComboBoxItem { Content = item };
-                System.Windows.Automation.AutomationProperties.SetName(entry, name_icon);
+                System.Windows.Automation.AutomationProperties.SetName(entry, iconName);
                 return entry;
             }).ToArray(), viewSettings.Icon);
             var wallpapers = SettingsGroup(panel, "Wallpapers");
@@ -404,7 +404,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             {
                 // Trash hours must parse as an integer of at least 1. Otherwise a message is shown
                 // and nothing is saved.
-                if (!int.TryParse(hours.Text, out int trash_hours) || trash_hours < 1)
+                if (!int.TryParse(hours.Text, out int trashHours) || trashHours < 1)
                 {
                     System.Windows.MessageBox.Show(dialog, "Vul minimaal één uur in.");
                     return System.Threading.Tasks.Task.CompletedTask;
@@ -420,15 +420,15 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
                 bool toggledGrouping = topics.IsChecked == true; settings.AutoGroup = toggledGrouping == (savedGrouping ?? true) ? savedGrouping : toggledGrouping;
                 // Only indices up to 50 are written into the view settings. Every index, higher
                 // ones included, still goes to SaveDesktopWallpaper below.
-                if (wallpaper.SelectedIndex <= 50) settings.Wallpaper = wallpaper.SelectedIndex;
+                if (wallpaper.SelectedIndex <= NotesWallpapers.SharedCount) settings.Wallpaper = wallpaper.SelectedIndex;
                 settings.Font = font.SelectedIndex;
                 settings.Size = size.SelectedIndex + 12; settings.Clock12 = clock.IsChecked == true;
-                settings.Warn = warn.IsChecked == true; settings.Hours = trash_hours; settings.Language = languages[language.SelectedIndex];
+                settings.Warn = warn.IsChecked == true; settings.Hours = trashHours; settings.Language = languages[language.SelectedIndex];
                 // The order matters: persist both stores, reload through ApplyViewSettings so
                 // dark, colours and wallpaper pick up the new values, then close and re-render. If
                 // any step throws, the error is shown and the dialog stays open.
                 try { IndexNotesSync.SaveViewSettings(settings); IndexNotesSync.SaveDesktopWallpaper(wallpaper.SelectedIndex); ApplyViewSettings(); dialog.Close(); Render(); }
-                catch (System.Exception save_failure) { ShowError(save_failure); }
+                catch (System.Exception saveFailure) { ShowError(saveFailure); }
                 return System.Threading.Tasks.Task.CompletedTask;
             });
             var transfer = SettingsGroup(panel, "Back-up en synchronisatie");
@@ -441,7 +441,7 @@ internal sealed partial class SyncedNotesWindow : System.Windows.Window
             if (IndexNotesSync.CanReplay) StyleSettingsAction(AddAction(transfer, "Volledige verzameling opnieuw synchroniseren", () =>
             {
                 try { IndexNotesSync.RequestHistory(); status.Text = "De verzameling staat klaar voor versleutelde doorgifte."; }
-                catch (System.Exception replay_failure) { ShowError(replay_failure); }
+                catch (System.Exception replayFailure) { ShowError(replayFailure); }
                 dialog.Close();
                 return System.Threading.Tasks.Task.CompletedTask;
             }));

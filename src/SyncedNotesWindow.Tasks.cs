@@ -26,15 +26,15 @@ internal sealed partial class SyncedNotesWindow : Window
         };
         body.Children.Add(hint); body.Children.Add(password);
         if (exporting) body.Children.Add(confirm);
-        var dialog2 = new Window { Owner = owner, Title = exporting ? "Back-up exporteren" : "Back-up importeren", Width = 410, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = body };
+        var passwordDialog = new Window { Owner = owner, Title = exporting ? "Back-up exporteren" : "Back-up importeren", Width = 410, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = body };
         var go = new Button { Content = exporting ? "Exporteren" : "Importeren", IsDefault = true, Padding = new System.Windows.Thickness(8) };
         // Export needs at least 12 characters and a matching repeat entry. Import only needs a
         // non-empty password, because a wrong one surfaces later as a CryptographicException. The
         // dialog stays open until the input passes.
-        go.Click += delegate { if (password.Password.Length >= (exporting ? 12 : 1) && (!exporting || password.Password == confirm.Password)) { dialog2.DialogResult = true; } else { hint.Text = "Controleer het wachtwoord en de herhaling."; } };
+        go.Click += delegate { if (password.Password.Length >= (exporting ? 12 : 1) && (!exporting || password.Password == confirm.Password)) { passwordDialog.DialogResult = true; } else { hint.Text = "Controleer het wachtwoord en de herhaling."; } };
         body.Children.Add(go);
-        dialog2.Loaded += delegate { password.Focus(); };
-        if (!dialog2.ShowDialog().GetValueOrDefault()) return;
+        passwordDialog.Loaded += delegate { password.Focus(); };
+        if (!passwordDialog.ShowDialog().GetValueOrDefault()) return;
         // The password is copied once and both boxes are cleared before any file work starts. The
         // confirm box is cleared on import too, although it is never shown then.
         var secret = password.Password; password.Clear(); confirm.Clear();
@@ -193,7 +193,7 @@ internal sealed partial class SyncedNotesWindow : Window
                 // The stored value is the occurrence date as whole days after EpochDay.
                 // NextAgendaDate reads it back in the same unit, so both must keep EpochDay as
                 // their base.
-                try { var cid = AgendaDismissKey(item.Note.Note, item.Rule); var complete = true; SaveTaskCompletion(cid, complete, (item.Date - EpochDay).Days); Render(); }
+                try { SaveTaskCompletion(AgendaDismissKey(item.Note.Note, item.Rule), true, (item.Date - EpochDay).Days); Render(); }
                 catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is System.Security.Cryptography.CryptographicException) { check.IsChecked = false; status.Text = "De taakstatus kon niet worden opgeslagen."; }
             };
             var divider = new Border { BorderThickness = new System.Windows.Thickness(0, 1, 0, 0), Child = row };
@@ -288,8 +288,8 @@ internal sealed partial class SyncedNotesWindow : Window
             {
                 try
                 {
-                    var id = item.Note; bool complete = check.IsChecked.GetValueOrDefault();
-                    SaveTaskCompletion(id, complete);
+                    bool complete = check.IsChecked.GetValueOrDefault();
+                    SaveTaskCompletion(item.Note, complete);
                     // Completing a task plays TaskCompleted before re-rendering. Reopening a task
                     // re-renders at once.
                     if (complete) TaskCompleted(row, labelsLine, delegate { Render(); });
